@@ -1,0 +1,18 @@
+using System.Buffers;
+using System.IO.Pipes;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using LorbeMex.Agent.Core;
+
+namespace LorbeMex.Agent;
+
+/// <summary>
+/// Supervises the tunnel process; each replacement carries a generation id.
+/// </summary>
+internal interface IAgentTunnelSupervisor
+{
+    bool IsRunning { get; }
+    Task ReplaceAsync(long generationId, TunnelLaunchSpec spec, CancellationToken cancellationToken);
+    Task StopAsync(CancellationToken cancellationToken);
+}

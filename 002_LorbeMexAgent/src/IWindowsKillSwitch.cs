@@ -1,0 +1,19 @@
+using System.IO.Pipes;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using LorbeMex.Agent.Core;
+
+namespace LorbeMex.Agent;
+
+/// <summary>
+/// Kill switch that blocks traffic outside the tunnel; its state can persist, which
+/// HasPersistedState reports.
+/// </summary>
+public interface IWindowsKillSwitch
+{
+    bool HasPersistedState { get; }
+    Task PrepareAsync(string programPath, string runtimeConfig, CancellationToken cancellationToken);
+    Task AllowTunnelAsync(string interfaceAlias, CancellationToken cancellationToken);
+    Task DisableAsync(CancellationToken cancellationToken);
+}
