@@ -265,7 +265,7 @@ public static class WindowsKillSwitchScripts
     /// Stop turns any failing cmdlet into a nonzero exit, which EnsureSuccess then reports;
     /// progress and confirmation prompts are silenced for a non-interactive run.
     /// </summary>
-    private const string Preamble =
+    internal const string Preamble =
         "$ProgressPreference = 'SilentlyContinue'\n" +
         "$ConfirmPreference = 'None'\n" +
         "$ErrorActionPreference = 'Stop'";
@@ -342,5 +342,5 @@ public static class WindowsKillSwitchScripts
     /// Doubling single quotes keeps values inside PowerShell single-quoted strings, where no other
     /// character is special.
     /// </summary>
-    private static string Escape(string value) => value.Replace("'", "''", StringComparison.Ordinal);
+    internal static string Escape(string value) => value.Replace("'", "''", StringComparison.Ordinal);
 }
