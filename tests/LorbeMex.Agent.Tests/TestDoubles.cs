@@ -106,8 +106,6 @@ internal static class TestConfig
          "route":{"final":"proxy"}}
         """;
 
-    public const string GatewayPayload = """
-        {"upstream_interface_index":7,"downstream_mode":"mobile_hotspot","ssid":"Guests",
-         "protected_credential_reference":"cred-1","subnet":"192.168.137.0/24","correlation_id":"c1"}
-        """;
+    public const string GatewayPayload =
+        """{"upstream_interface_index":7,"downstream_mode":"mobile_hotspot","ssid":"Guests","protected_credential_reference":"cred-1","subnet":"192.168.137.0/24","correlation_id":"c1"}""";
 }
