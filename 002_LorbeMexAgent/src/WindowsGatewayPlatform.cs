@@ -127,8 +127,7 @@ public sealed class WindowsGatewayPlatform : IWindowsGatewayPlatform
     private async Task<string> RunAsync(string script, string code, CancellationToken cancellationToken)
     {
         var result = await runner.RunAsync(script, cancellationToken).ConfigureAwait(false);
-        if (result.ExitCode != 0)
-            throw new InvalidOperationException($"{code}:{WindowsPowerShellRunner.NormalizeOutput(result.Output)}".TrimEnd(':'));
+        WindowsKillSwitch.EnsureSuccess(result, code);
         return result.Output;
     }
 

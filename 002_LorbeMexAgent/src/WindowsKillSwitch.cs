@@ -222,7 +222,7 @@ public sealed class WindowsKillSwitch : IWindowsKillSwitch
         return port is > 0 and <= 65535 ? port : null;
     }
 
-    private static void EnsureSuccess(PowerShellResult result, string code)
+    internal static void EnsureSuccess(PowerShellResult result, string code)
     {
         if (result.ExitCode != 0)
         {
