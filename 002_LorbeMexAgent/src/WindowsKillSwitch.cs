@@ -339,8 +339,10 @@ public static class WindowsKillSwitchScripts
     }
 
     /// <summary>
-    /// Doubling single quotes keeps values inside PowerShell single-quoted strings, where no other
-    /// character is special.
+    /// Doubling single quotes, the typographic ones that PowerShell also takes as quotes among
+    /// them, keeps values inside PowerShell single-quoted strings, where no other character is
+    /// special.
     /// </summary>
-    internal static string Escape(string value) => value.Replace("'", "''", StringComparison.Ordinal);
+    internal static string Escape(string value) =>
+        System.Text.RegularExpressions.Regex.Replace(value, "['\u2018-\u201B]", "$0$0");
 }

@@ -10,7 +10,7 @@ public sealed class WindowsKillSwitchTests : IDisposable
 
     public WindowsKillSwitchTests()
     {
-        engine = folder.Script("sing-box.exe", string.Empty);
+        engine = folder.Script("Ann’s sing-box.exe", string.Empty);
         runner.Answer = script => new PowerShellResult(0, script.Contains("Get-NetFirewallProfile") ? Policy : string.Empty);
         killSwitch = new WindowsKillSwitch(runner, Path.Combine(folder.Path, "firewall-state.json"));
     }
@@ -25,6 +25,7 @@ public sealed class WindowsKillSwitchTests : IDisposable
         await killSwitch.PrepareAsync(engine, TestConfig.Proxy, CancellationToken.None);
         Assert.Single(runner.Scripts, script => script.Contains("Get-NetFirewallProfile"));
         Assert.Contains("-RemoteAddress '127.0.0.1'", runner.Scripts[^1]);
+        Assert.Contains($"-Program '{engine.Replace("’", "’’")}'", runner.Scripts[^1]);
 
         await killSwitch.DisableAsync(CancellationToken.None);
 
