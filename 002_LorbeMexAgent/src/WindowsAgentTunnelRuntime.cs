@@ -143,7 +143,7 @@ public sealed class WindowsAgentTunnelRuntime : IAgentTunnelRuntime
         // the VPN for unrelated agent/browser/DNS traffic.
         System.Text.Json.Nodes.JsonNode? probe = new System.Text.Json.Nodes.JsonObject
         {
-            ["process_path"] = new System.Text.Json.Nodes.JsonArray(Path.Combine(Path.GetDirectoryName(singBoxPath)!, "LorbeMex.Agent.exe")),
+            ["process_path"] = new System.Text.Json.Nodes.JsonArray(Path.Combine(AppContext.BaseDirectory, "LorbeMex.Agent.exe")),
             ["network"] = "tcp",
             ["port"] = 443,
             ["action"] = "route",

@@ -35,7 +35,7 @@ public sealed class WindowsAgentTunnelRuntimeTests : IDisposable
 
         var route = JsonNode.Parse(File.ReadAllText(Path.Combine(folder.Path, "runtime", "runtime-1.json")))!["route"]!;
         var probe = route["rules"]![0]!;
-        Assert.Equal(Path.Combine(folder.Path, "bin", "LorbeMex.Agent.exe"), (string?)probe["process_path"]![0]);
+        Assert.Equal(Path.Combine(AppContext.BaseDirectory, "LorbeMex.Agent.exe"), (string?)probe["process_path"]![0]);
         Assert.Equal(("tcp", 443, "auto"), ((string?)probe["network"], (int)probe["port"]!, (string?)probe["outbound"]));
         Assert.Equal("example.test", (string?)route["rules"]![1]!["domain"]![0]);
         Assert.True((bool)route["find_process"]!);
