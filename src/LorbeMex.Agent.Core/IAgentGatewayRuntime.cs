@@ -1,6 +1,3 @@
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace LorbeMex.Agent.Core;
 
 public interface IAgentGatewayRuntime

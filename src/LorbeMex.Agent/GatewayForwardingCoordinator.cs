@@ -1,8 +1,5 @@
 #if WINDOWS
-using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
-using System.ServiceProcess;
-using LorbeMex.Agent;
 
 namespace LorbeMex.Agent;
 

@@ -1,9 +1,3 @@
-using System.IO.Pipes;
-using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
-using LorbeMex.Agent.Core;
-
 namespace LorbeMex.Agent;
 
 /// <summary>

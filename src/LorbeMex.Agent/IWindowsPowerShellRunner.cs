@@ -1,7 +1,3 @@
-using System.Threading;
-using System.Threading.Tasks;
-using LorbeMex.Agent.Core;
-
 namespace LorbeMex.Agent;
 
 /// <summary>

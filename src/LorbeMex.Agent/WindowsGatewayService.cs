@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.NetworkInformation;
-using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using LorbeMex.Agent.Core;
 
 namespace LorbeMex.Agent;
