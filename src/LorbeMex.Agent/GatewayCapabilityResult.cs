@@ -1,20 +1,11 @@
 namespace LorbeMex.Agent;
 
 /// <summary>
-/// Positional record whose explicit init properties keep the constructor values while allowing
-/// with-expression overrides.
+/// What gateway inspection found: whether sharing is supported, the reason when it is not, and the
+/// upstream and downstream kinds.
 /// </summary>
 public sealed record GatewayCapabilityResult(
     bool Supported,
     string Reason,
     string UpstreamKind,
-    string DownstreamKind)
-{
-    public bool Supported { get; init; } = Supported;
-
-    public string Reason { get; init; } = Reason;
-
-    public string UpstreamKind { get; init; } = UpstreamKind;
-
-    public string DownstreamKind { get; init; } = DownstreamKind;
-}
+    string DownstreamKind);

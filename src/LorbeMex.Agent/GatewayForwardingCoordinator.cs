@@ -13,21 +13,9 @@ public sealed record GatewayForwardingPlan(
 public sealed record GatewayForwardingProbeResult(
     bool Healthy,
     int ClientCount,
-    string? FailureDiagnostics = null)
-{
-    public bool Healthy { get; init; } = Healthy;
-
-    public int ClientCount { get; init; } = ClientCount;
-
-    public string? FailureDiagnostics { get; init; } = FailureDiagnostics;
-}
+    string? FailureDiagnostics = null);
 
 internal sealed record GatewayProbeEvaluation(
     bool Healthy,
-    string? FailureDiagnostics)
-{
-    public bool Healthy { get; init; } = Healthy;
-
-    public string? FailureDiagnostics { get; init; } = FailureDiagnostics;
-}
+    string? FailureDiagnostics);
 #endif
