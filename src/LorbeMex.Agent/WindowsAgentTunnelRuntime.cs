@@ -2,6 +2,7 @@ using LorbeMex.Agent.Core;
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace LorbeMex.Agent;
 
@@ -109,20 +110,20 @@ public sealed class WindowsAgentTunnelRuntime : IAgentTunnelRuntime
     {
         // The route must name a non-empty final outbound and the config must carry an outbounds
         // array; anything else throws invalid_runtime_config before any file is written.
-        if (System.Text.Json.Nodes.JsonNode.Parse(runtimeConfig) is not System.Text.Json.Nodes.JsonObject document
-            || document["route"] is not System.Text.Json.Nodes.JsonObject route
-            || route["final"] is not System.Text.Json.Nodes.JsonValue final
+        if (JsonNode.Parse(runtimeConfig) is not JsonObject document
+            || document["route"] is not JsonObject route
+            || route["final"] is not JsonValue final
             || !final.TryGetValue<string>(out var proxyTag)
             || string.IsNullOrWhiteSpace(proxyTag)
-            || document["outbounds"] is not System.Text.Json.Nodes.JsonArray outbounds)
+            || document["outbounds"] is not JsonArray outbounds)
             throw new InvalidOperationException("invalid_runtime_config");
 
-        var byTag = new Dictionary<string, System.Text.Json.Nodes.JsonObject>(StringComparer.Ordinal);
+        var byTag = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         // Every outbound needs a non-blank tag, and tags compare ordinally. A duplicate tag fails
         // TryAdd and rejects the whole config, so a lookup by tag never has two answers.
         foreach (var child in outbounds)
-            if (child is not System.Text.Json.Nodes.JsonObject outbound
-                || outbound["tag"] is not System.Text.Json.Nodes.JsonValue tag
+            if (child is not JsonObject outbound
+                || outbound["tag"] is not JsonValue tag
                 || !tag.TryGetValue<string>(out var value)
                 || string.IsNullOrWhiteSpace(value)
                 || !byTag.TryAdd(value, outbound))
@@ -133,7 +134,7 @@ public sealed class WindowsAgentTunnelRuntime : IAgentTunnelRuntime
         if (!IsProxyOutbound(proxyTag, byTag, new HashSet<string>(StringComparer.Ordinal)))
             throw new InvalidOperationException("invalid_runtime_config");
 
-        var existingRules = route["rules"] as System.Text.Json.Nodes.JsonArray;
+        var existingRules = route["rules"] as JsonArray;
         // A present but non-array "rules" value is rejected rather than overwritten, so an
         // unexpected rule shape is never silently dropped.
         if (route["rules"] is not null && existingRules is null)
@@ -141,9 +142,9 @@ public sealed class WindowsAgentTunnelRuntime : IAgentTunnelRuntime
 
         // Match this exact TCP/443 connection only. A process-wide direct route would bypass
         // the VPN for unrelated agent/browser/DNS traffic.
-        System.Text.Json.Nodes.JsonNode? probe = new System.Text.Json.Nodes.JsonObject
+        JsonNode? probe = new JsonObject
         {
-            ["process_path"] = new System.Text.Json.Nodes.JsonArray(Path.Combine(AppContext.BaseDirectory, "LorbeMex.Agent.exe")),
+            ["process_path"] = new JsonArray(Path.Combine(AppContext.BaseDirectory, "LorbeMex.Agent.exe")),
             ["network"] = "tcp",
             ["port"] = 443,
             ["action"] = "route",
@@ -152,12 +153,12 @@ public sealed class WindowsAgentTunnelRuntime : IAgentTunnelRuntime
         // The probe goes first so it wins over any earlier rule that would also match. A copy
         // equal to the probe is skipped, so rewriting an already-rewritten config (as restore
         // does) stays idempotent.
-        var rules = new System.Text.Json.Nodes.JsonArray(probe);
-        var existing = existingRules ?? new System.Text.Json.Nodes.JsonArray();
+        var rules = new JsonArray(probe);
+        var existing = existingRules ?? new JsonArray();
         foreach (var rule in existing)
             // JsonNode instances must have a single parent. Deep clone existing rules before
             // reusing them in the replacement route array.
-            if (!System.Text.Json.Nodes.JsonNode.DeepEquals(rule, probe))
+            if (!JsonNode.DeepEquals(rule, probe))
                 rules.Add(rule?.DeepClone());
         route["rules"] = rules;
         // The process_path match in the probe rule depends on process lookup, which this setting
@@ -168,14 +169,14 @@ public sealed class WindowsAgentTunnelRuntime : IAgentTunnelRuntime
 
     private static bool IsProxyOutbound(
         string tag,
-        IReadOnlyDictionary<string, System.Text.Json.Nodes.JsonObject> outbounds,
+        IReadOnlyDictionary<string, JsonObject> outbounds,
         HashSet<string> visiting)
     {
         // The visiting set catches cycles. A tag met again on the current path, such as a selector
         // listing itself, yields false instead of recursing forever. The tag is removed in
         // finally, so the same outbound may appear in sibling branches.
         if (!visiting.Add(tag) || !outbounds.TryGetValue(tag, out var outbound)
-            || outbound["type"] is not System.Text.Json.Nodes.JsonValue type
+            || outbound["type"] is not JsonValue type
             || !type.TryGetValue<string>(out var value)) return false;
         try
         {
@@ -186,8 +187,8 @@ public sealed class WindowsAgentTunnelRuntime : IAgentTunnelRuntime
             if (value is not ("selector" or "urltest")) return true;
             // An empty group has nothing to route through, so it counts as not a proxy. One bad
             // child fails the whole group.
-            if (outbound["outbounds"] is not System.Text.Json.Nodes.JsonArray children || children.Count == 0) return false;
-            return children.All(child => child is System.Text.Json.Nodes.JsonValue childJson
+            if (outbound["outbounds"] is not JsonArray children || children.Count == 0) return false;
+            return children.All(child => child is JsonValue childJson
                 && childJson.TryGetValue<string>(out var childTag)
                 && !string.IsNullOrWhiteSpace(childTag)
                 && IsProxyOutbound(childTag, outbounds, visiting));

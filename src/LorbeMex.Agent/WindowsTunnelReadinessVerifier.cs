@@ -186,9 +186,9 @@ internal sealed class WindowsTunnelReadinessVerifier : IWindowsTunnelReadinessVe
     /// Every connection is bound to a tunnel address and pinned to its interface, so success proves
     /// traffic went through the tunnel.
     /// </summary>
-    private static async ValueTask<System.IO.Stream> ConnectThroughTunnelAsync(
+    private static async ValueTask<Stream> ConnectThroughTunnelAsync(
         DnsEndPoint endpoint,
-        System.Collections.Generic.IReadOnlyList<TunnelBinding> bindings,
+        IReadOnlyList<TunnelBinding> bindings,
         CancellationToken cancellationToken)
     {
         var addresses = await Dns.GetHostAddressesAsync(endpoint.Host, cancellationToken)
