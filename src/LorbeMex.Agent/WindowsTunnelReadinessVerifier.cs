@@ -19,8 +19,8 @@ internal sealed class WindowsTunnelReadinessVerifier : IWindowsTunnelReadinessVe
     ];
 
     /// <summary>
-    /// Socket option 31 is passed straight to the IP and IPv6 levels; its meaning is not named by
-    /// the enum here.
+    /// Winsock's IP_UNICAST_IF and IPV6_UNICAST_IF (both 31), which pin a socket to one interface;
+    /// SocketOptionName has no member for them.
     /// </summary>
     private const SocketOptionName UnicastInterfaceOption = (SocketOptionName)31;
 
