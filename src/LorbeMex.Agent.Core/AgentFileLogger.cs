@@ -29,7 +29,7 @@ public sealed class AgentFileLogger
 
     public AgentFileLogger(string? rootPath = null, long maxBytes = DefaultMaxBytes, int maxFiles = DefaultMaxFiles)
     {
-        // Фоллбэк совпадает с TunnelLifecycle.InstallRoot. LocalService передаёт
+        // Фоллбэк совпадает с WindowsAgentTunnelRuntime.DefaultAgentRoot. LocalService передаёт
         // явный путь из base-directory экземпляра, чтобы DEV и PROD писали раздельно.
         this.rootPath = string.IsNullOrWhiteSpace(rootPath)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LorbeMex", "Agent")
