@@ -197,8 +197,8 @@ public sealed class AgentFileLogger
         // .2, then the live file to .1; the overwrite flag drops the previous .5.
         for (var index = maxFiles - 1; index >= 1; index--)
         {
-            var source = path + "." + index.ToString();
-            var destination = path + "." + (index + 1).ToString();
+            var source = $"{path}.{index}";
+            var destination = $"{path}.{index + 1}";
             if (File.Exists(source))
             {
                 File.Move(source, destination, true);
